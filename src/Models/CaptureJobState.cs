@@ -1,0 +1,8 @@
+namespace EACapture.Models
+{
+    public enum CaptureJobState
+    {
+        NotStarted,
+        InProgress
+    }
+}
