@@ -1,14 +1,21 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using EACapture.Models;
+using EACapture.Services;
 using Xunit;
 
-// The stand-ins and Captures folders are shared, so tests run one at a time.
+// The stand-ins' ports and the current config are shared, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 
 namespace EACapture.Tests
 {
     /// <summary>
-    /// Gives each test an empty data folder: Mono's LocalApplicationData follows XDG_DATA_HOME.
+    /// Gives each test an empty data folder (Mono's LocalApplicationData follows XDG_DATA_HOME) and
+    /// an empty current config, and keeps discovery on this machine.
     /// </summary>
     public abstract class DataFolder : IDisposable
     {
@@ -18,6 +25,26 @@ namespace EACapture.Tests
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME",Root);
+            Environment.SetEnvironmentVariable("HDHOMERUN_DISCOVER_ADDRESS","127.0.0.1");
+            CurrentCheckInConfig.Set(new CheckInConfig{CurrentTime=DateTime.UtcNow,Operations=new List<Operation>()});
+        }
+
+        /// <summary>
+        /// Runs the message loop, as the window would, until done() or the time is up.
+        /// </summary>
+        protected static bool PumpUntil(Func<bool> done,int seconds)
+        {
+            Stopwatch watch=Stopwatch.StartNew();
+            while(!done())
+            {
+                if(watch.Elapsed.TotalSeconds>seconds)
+                {
+                    return false;
+                }
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
         }
 
         public virtual void Dispose()
