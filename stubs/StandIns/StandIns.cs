@@ -21,8 +21,8 @@ namespace StandIns
     {
         static void Main(string[] args)
         {
-            Hosts hosts=new Hosts(args);
-            Console.WriteLine("Tuner on 127.0.0.1 UDP 65001 and "+Hosts.TunerUrl+", server on "+Hosts.ServerUrl+"; uploads go to "+hosts.UploadFolder);
+            new Hosts(args);
+            Console.WriteLine("Tuner on 127.0.0.1 UDP 65001 and "+Hosts.TunerUrl+", server on "+Hosts.ServerUrl+"; uploads go to "+Hosts.UploadFolder);
             Thread.Sleep(Timeout.Infinite);
         }
     }
@@ -32,7 +32,7 @@ namespace StandIns
         public const string TunerUrl="http://127.0.0.1:5004/";
         public const string ServerUrl="http://127.0.0.1:8080/";
         public const string DeviceID="1040ABCD";
-        public readonly string UploadFolder=Path.Combine(Path.GetTempPath(),"EACaptureStandInUploads");
+        public static readonly string UploadFolder=Path.Combine(Path.GetTempPath(),"EACaptureStandInUploads");
 
         static readonly string[][] Channels=
         {

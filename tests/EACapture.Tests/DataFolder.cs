@@ -30,6 +30,16 @@ namespace EACapture.Tests
         }
 
         /// <summary>
+        /// Mono drops a WinForms timer started on a thread that has no message queue yet; DoEvents
+        /// makes one, as the window's creation does in the program.
+        /// </summary>
+        protected static void StartTimers(Action start)
+        {
+            Application.DoEvents();
+            start();
+        }
+
+        /// <summary>
         /// Runs the message loop, as the window would, until done() or the time is up.
         /// </summary>
         protected static bool PumpUntil(Func<bool> done,int seconds)
