@@ -16,7 +16,6 @@ namespace EACapture
         CaptureCheckScheduler captureCheckScheduler;
         PushCaptureScheduler pushCaptureScheduler;
         CheckInScheduler checkInScheduler;
-        bool repeating;
 
         public MainForm()
         {
@@ -71,12 +70,9 @@ namespace EACapture
             {
                 Log("Check-in failed: "+result.ErrorMessage);
             }
-            // The timer starts after the first check-in, which leaves the interval alone.
-            if(!repeating)
-            {
-                repeating=true;
-                checkInScheduler.StartRepeating();
-            }
+            // The timer starts after the first check-in, which leaves the interval alone; starting
+            // a running timer again changes nothing.
+            checkInScheduler.StartRepeating();
         }
 
         void Log(string message)
