@@ -146,6 +146,7 @@ namespace EACapture.Services
             }
             catch(Exception ex)
             {
+                activeSessions.Remove(key);
                 RaiseMessage("Unexpected error finishing capture for "+session.Job.CaptureTune+": "+ex.Message);
             }
         }

@@ -71,6 +71,20 @@ namespace EACapture.Tests
         }
 
         [Fact]
+        public void CaptureThatCannotStartEndsAndLetsThePcSleep()
+        {
+            SetJobs(Job("not a url",2.5));
+            using(CaptureCheckScheduler scheduler=new CaptureCheckScheduler())
+            {
+                scheduler.JobStatusChanged+=(s,message)=>messages.Add(message);
+                StartTimers(scheduler.Start);
+                Assert.True(PumpUntil(()=>messages.Exists(m=>m.StartsWith("Unexpected error")),20));
+                PumpUntil(()=>false,2);
+                Assert.Equal(0x80000000u,SetThreadExecutionState(0));
+            }
+        }
+
+        [Fact]
         public void PcIsKeptAwakeWhileACaptureIsDueAndLetGoAfter()
         {
             SetJobs(Job(Hosts.TunerUrl+"auto/v5.1?duration=1",3600));
