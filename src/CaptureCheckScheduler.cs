@@ -7,7 +7,7 @@ namespace EACapture.Services
 {
     /// <summary>
     /// Polls the current check-in config once a second and starts a capture when a job's state
-    /// changes.
+    /// changes to InProgress.
     /// </summary>
     class CaptureCheckScheduler : IDisposable
     {
@@ -57,13 +57,16 @@ namespace EACapture.Services
 
                 CaptureJobState currentState=GetState(job,now);
                 CaptureJobState lastState;
-                // A job seen on an earlier tick starts only when its state flips, for example
-                // NotStarted to InProgress at its capture time.
+                // A job seen on an earlier tick starts only when its state flips from NotStarted to
+                // InProgress at its capture time.
                 if(lastKnownStates.TryGetValue(key,out lastState))
                 {
                     if(currentState!=lastState)
                     {
-                        captureJobManager.StartCapture(key,job);
+                        if(currentState==CaptureJobState.InProgress)
+                        {
+                            captureJobManager.StartCapture(key,job);
+                        }
                         lastKnownStates[key]=currentState;
                     }
                 }
