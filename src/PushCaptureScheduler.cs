@@ -253,6 +253,7 @@ namespace EACapture.Services
             }
 
             RaiseMessage($"Uploading {Path.GetFileName(dataFilePath)}");
+            bool pushed = false;
             try
             {
                 using (var fileStream = File.OpenRead(dataFilePath))
@@ -278,6 +279,7 @@ namespace EACapture.Services
                 // Reached only after a 2xx response; the data file is deleted before the sidecar,
                 // so a sidecar never remains pointing at nothing without the orphan cleanup
                 // handling it.
+                pushed = true;
                 File.Delete(dataFilePath);
                 File.Delete(sidecarPath);
             }
@@ -291,11 +293,16 @@ namespace EACapture.Services
                 RaiseMessage($"Push timed out for {sidecar.UploadPut}. Will retry.");
                 RefreshCompletedTimeAfterFailure(sidecarPath, sidecar);
             }
-            catch (IOException ex)
+            catch (IOException ex) when (pushed)
             {
                 // The upload already succeeded here, so no failure is recorded; any file left
                 // behind is picked up again on a later tick.
                 RaiseMessage($"Pushed {sidecar.UploadPut} but couldn't remove the local copy: {ex.Message}");
+            }
+            catch (IOException ex)
+            {
+                RaiseMessage($"Push failed for {sidecar.UploadPut}: {ex.Message}. Will retry.");
+                RefreshCompletedTimeAfterFailure(sidecarPath, sidecar);
             }
         }
 
