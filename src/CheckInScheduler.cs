@@ -110,6 +110,9 @@ namespace EACapture.Services
             catch(Exception ex)
             {
                 RaiseMessage("Device discovery failed: "+ex.Message);
+                SuitableDeviceFound=null;
+                chosenDeviceErrors=new List<string>();
+                chosenLineupUpdated=false;
                 return;
             }
 
