@@ -92,8 +92,7 @@ namespace EACapture.Services
         {
             try
             {
-                DateTimeOffset offset=DateTimeOffset.FromUnixTimeSeconds(unixSeconds);
-                return offset.UtcDateTime;
+                return DateTimeOffset.FromUnixTimeSeconds(unixSeconds).UtcDateTime;
             }
             catch(ArgumentOutOfRangeException ex)
             {

@@ -70,12 +70,11 @@ namespace EACapture.Services
                 {
                     RaiseMessage("Check-in failed: no suitable device was found.");
                     RaiseMessage("Make sure your tuner(s) are connected to the internet.");
-                    CheckInResult failedResult=new CheckInResult
+                    Complete(new CheckInResult
                     {
                         Success=false,
                         ErrorMessage="No suitable device was found - make sure your tuner(s) are connected to the internet."
-                    };
-                    Complete(failedResult);
+                    });
                     return;
                 }
 

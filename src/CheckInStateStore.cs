@@ -84,7 +84,7 @@ namespace EACapture.Services
 
         static PersistedCheckInConfig ToSnapshot(CheckInConfig config)
         {
-            PersistedCheckInConfig snapshot=new PersistedCheckInConfig
+            return new PersistedCheckInConfig
             {
                 CurrentTime=config.CurrentTime,
                 HostID=config.HostID,
@@ -101,8 +101,6 @@ namespace EACapture.Services
                     UploadDelay=o.UploadDelay
                 }).ToList()
             };
-
-            return snapshot;
         }
 
         static CheckInConfig FromSnapshot(PersistedCheckInConfig snapshot)
@@ -112,7 +110,7 @@ namespace EACapture.Services
                 return null;
             }
 
-            CheckInConfig config=new CheckInConfig
+            return new CheckInConfig
             {
                 CurrentTime=snapshot.CurrentTime,
                 HostID=snapshot.HostID,
@@ -129,8 +127,6 @@ namespace EACapture.Services
                     UploadDelay=o.UploadDelay
                 }).ToList()
             };
-
-            return config;
         }
     }
 }

@@ -155,7 +155,7 @@ namespace EACapture.Services
             if (string.IsNullOrEmpty(device.BaseURL))
                 return null;
 
-            string url = device.BaseURL.TrimEnd(new[] { '/' }) + "/discover.json";
+            string url = device.BaseURL.TrimEnd('/') + "/discover.json";
             string json = await GetStringAsync(url).ConfigureAwait(false);
             if (json == null)
                 return null;
