@@ -53,7 +53,7 @@ namespace EACapture.Services
         {
             timer.Start();
             // Runs once right away instead of waiting one full interval for the first tick.
-            await RunPushAsync(); // don't wait a full interval for the first attempt
+            await RunPushAsync();
         }
 
         private async Task RunPushAsync()
