@@ -110,12 +110,12 @@ namespace EACapture.Services
 
             // A device that had an updated lineup on the previous run keeps that status, so one
             // missing SignalStrength reading does not ask for a new scan.
-            bool atsc3PresentPreviouslyGood = previousLineupUpdated
+            bool lineupUpdatedOnPreviousRun = previousLineupUpdated
                 && !string.IsNullOrEmpty(preferredDeviceId)
                 && string.Equals(chosen.DeviceID, preferredDeviceId, StringComparison.OrdinalIgnoreCase);
 
             // When this is false an extra scan error is added, even if an atsc3 channel exists.
-            result.LineupUpdated = lineupHasSignalData || atsc3PresentPreviouslyGood;
+            result.LineupUpdated = lineupHasSignalData || lineupUpdatedOnPreviousRun;
 
             if (!result.LineupUpdated)
             {
